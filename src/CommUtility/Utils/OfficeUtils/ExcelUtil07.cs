@@ -7,12 +7,12 @@ using NPOI.HPSF;
 using System.Data;
 using System.IO;
 using NPOI.XSSF.UserModel;
+using NPOI;
 
 namespace CommUtility.Utils.OfficeUtils
 {
     /// <summary>
-    /// Holds one workbook. FromStream must succeed before any read, write or save, because no other
-    /// code sets the field.
+    /// Holds one workbook: a new empty one from the constructor, or the one that FromStream reads.
     /// </summary>
     public class ExcelUtil07
     {
@@ -250,6 +250,10 @@ namespace CommUtility.Utils.OfficeUtils
         /// <param name="fileName">文件名称</param>
         public ExcelUtil07(string company = "", string fileName = "")
         {
+            xssfworkbook = new XSSFWorkbook();
+            POIXMLProperties props = xssfworkbook.GetProperties();
+            props.ExtendedProperties.GetUnderlyingProperties().Company = company;
+            props.CoreProperties.Title = fileName;
         }
 
         /// <summary>
