@@ -136,5 +136,34 @@ namespace Tests
             Assert.Equal(6, Count(db, "tran9"));
             db.Close();
         }
+
+        [Fact]
+        public void ColumnListGivesEachColumnsSqlDbType()
+        {
+            MsSQLUtils db = Open("columns10");
+            Dictionary<string, int> columns = db.GetColumnList("columns10");
+            Assert.Equal(2, columns.Count);
+            Assert.Equal((int)SqlDbType.Int, columns["id"]);
+            Assert.Equal((int)SqlDbType.NVarChar, columns["name"]);
+            db.Close();
+        }
+
+        [Fact]
+        public void ProcedureResultSetsComeBackInADataSet()
+        {
+            MsSQLUtils db = Open("proc11");
+            Dictionary<string, DbArg> args = new Dictionary<string, DbArg>();
+            args["@SqlStr"] = Arg(SqlDbType.NText, -1, "SELECT id FROM proc11 ORDER BY id");
+            args["@PageCurrent"] = Arg(SqlDbType.Int, -1, 3);
+            args["@PageSize"] = Arg(SqlDbType.Int, -1, 2);
+            args["@PageCount"] = Arg(SqlDbType.Int, -1, 0);
+            DataSet ds = db.RunProcedure("QueryPage", args);
+            Assert.Equal(3, ds.Tables.Count);
+            Assert.Equal(4, ds.Tables[1].Rows[0]["PageCount"]);
+            Assert.Equal(new object[] { 5, 6 }, new[] { ds.Tables[2].Rows[0]["id"], ds.Tables[2].Rows[1]["id"] });
+            SqlException ex = Assert.Throws<SqlException>(() => db.RunProcedure("NoSuchProcedure", new Dictionary<string, DbArg>()));
+            Assert.Contains("Could not find stored procedure", ex.Message);
+            db.Close();
+        }
     }
 }

@@ -33,7 +33,18 @@ namespace Utility.Utils.DbUtils.MsSQL
 
         public Dictionary<string, int> GetColumnList(string tableName)
         {
-            return null;
+            Dictionary<string, int> columns = new Dictionary<string, int>();
+            // A query that returns no rows still carries the column metadata; ProviderType holds
+            // the column's SqlDbType as an int, as DbArg.ArgType does.
+            SqlCommand cmd = new SqlCommand("SELECT * FROM " + tableName + " WHERE 1 = 0", conn);
+            using (SqlDataReader reader = cmd.ExecuteReader())
+            {
+                foreach (DataRow row in reader.GetSchemaTable().Rows)
+                {
+                    columns[row["ColumnName"].ToString()] = (int)row["ProviderType"];
+                }
+            }
+            return columns;
         }
 
         public DataTable Select(string command, int pageSize, int pageIndex)
@@ -304,7 +315,24 @@ namespace Utility.Utils.DbUtils.MsSQL
 
         public DataSet RunProcedure(string procedureName, Dictionary<string, DbArg> args)
         {
-            return null;
+            SqlParameter sp = null;
+            SqlCommand cmd = new SqlCommand(procedureName, conn);
+            cmd.CommandType = CommandType.StoredProcedure;
+            foreach (KeyValuePair<string, DbArg> kv in args)
+            {
+                sp = new SqlParameter();
+                sp.ParameterName = kv.Key;
+                sp.SqlDbType = (SqlDbType)kv.Value.ArgType;
+                if (kv.Value.ArgSize > -1)
+                    sp.Size = kv.Value.ArgSize;
+                sp.Value = kv.Value.ArgValue;
+                cmd.Parameters.Add(sp);
+            }
+            // Every result set of the procedure becomes one table of the DataSet.
+            SqlDataAdapter sda = new SqlDataAdapter(cmd);
+            DataSet ds = new DataSet();
+            sda.Fill(ds);
+            return ds;
         }
 
         public void Close()
