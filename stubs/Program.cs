@@ -11,6 +11,11 @@ namespace Stubs
         {
             new SqlServerStub(int.Parse(args[0])).Start();
             Console.WriteLine("SQL Server stand-in on 127.0.0.1:" + args[0]);
+            if (args.Length > 1)
+            {
+                new ArcGISStub(int.Parse(args[1])).Start();
+                Console.WriteLine("ArcGIS Server stand-in on 127.0.0.1:" + args[1]);
+            }
             Thread.Sleep(Timeout.Infinite);
         }
     }
