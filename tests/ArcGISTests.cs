@@ -51,8 +51,9 @@ namespace Tests
             // With rollbackOnFailure one bad feature keeps nothing of the post.
             Assert.Equal(0, gis.AddFeature(Services + "/parks18/FeatureServer", "0", features));
             Assert.Empty((JArray)gis.QueryFeatures(Services + "/parks18/MapServer", "0", "1=1")["features"]);
-            // An unencoded '&' cuts the features field; the error reply has no addResults.
-            Assert.Throws<NullReferenceException>(() => gis.AddFeature(Services + "/parks18/FeatureServer", "0", new JArray(Feature("a&b", 1))));
+            // '&', '+' and '%' reach the server as they are, in the features and in the where clause.
+            Assert.Equal(1, gis.AddFeature(Services + "/parks18/FeatureServer", "0", new JArray(Feature("a&b + 5%", 1))));
+            Assert.Single((JArray)gis.QueryFeatures(Services + "/parks18/MapServer", "0", "name = 'a&b + 5%'")["features"]);
         }
     }
 }

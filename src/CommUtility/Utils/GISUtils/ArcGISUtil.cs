@@ -1,6 +1,7 @@
 using CommUtility.Utils.WebUtils;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Net;
 
 namespace CommUtility.Utils.GISUtils
 {
@@ -19,9 +20,8 @@ namespace CommUtility.Utils.GISUtils
         public JObject QueryFeatures(string mapServer, string layerId, string whereStr)
         {
             string url = mapServer + "/" + layerId + "/query";
-            // whereStr is inserted without encoding, so any '&' or '=' in it would split the form
-            // fields. The request asks for all fields with geometry, returned as pjson.
-            string sendStr = "where=" + whereStr + "&text=&objectIds=&time=&geometry=&geometryType=esriGeometryEnvelope&inSR=&spatialRel=esriSpatialRelIntersects&relationParam=&outFields=*&returnGeometry=true&maxAllowableOffset=&geometryPrecision=&outSR=&returnIdsOnly=false&returnCountOnly=false&orderByFields=&groupByFieldsForStatistics=&outStatistics=&returnZ=false&returnM=false&gdbVersion=&returnDistinctValues=false&returnTrueCurves=false&resultOffset=&resultRecordCount=&f=pjson";
+            // whereStr is form-encoded. The request asks for all fields with geometry, returned as pjson.
+            string sendStr = "where=" + WebUtility.UrlEncode(whereStr) + "&text=&objectIds=&time=&geometry=&geometryType=esriGeometryEnvelope&inSR=&spatialRel=esriSpatialRelIntersects&relationParam=&outFields=*&returnGeometry=true&maxAllowableOffset=&geometryPrecision=&outSR=&returnIdsOnly=false&returnCountOnly=false&orderByFields=&groupByFieldsForStatistics=&outStatistics=&returnZ=false&returnM=false&gdbVersion=&returnDistinctValues=false&returnTrueCurves=false&resultOffset=&resultRecordCount=&f=pjson";
             string result = WebUtil.PostData(url, sendStr);
             JObject json = JObject.Parse(result);
             return json;
@@ -39,16 +39,19 @@ namespace CommUtility.Utils.GISUtils
             string addFeatureURL = featureServer + "/" + layerId + "/addFeatures";
 
             string addFstr = "f=pjson";
-            // The JSON features are inserted without encoding. With rollbackOnFailure set to true,
-            // the server saves either all of them or none.
-            addFstr += "&features=" + fs.ToString();
+            // The JSON features are form-encoded. With rollbackOnFailure set to true, the server
+            // saves either all of them or none.
+            addFstr += "&features=" + WebUtility.UrlEncode(fs.ToString());
             addFstr += "&rollbackOnFailure=true";
             string resultAddFs = WebUtil.PostData(addFeatureURL, addFstr);
 
             JObject addFeaturesResult = JObject.Parse(resultAddFs);
-            // If the response has no addResults, for example on an error reply, this is null and
-            // the loop below throws.
+            // An error reply has no addResults, and nothing was saved.
             JArray addResults = addFeaturesResult["addResults"] as JArray;
+            if (addResults == null)
+            {
+                return 0;
+            }
             int addCount = 0;
             foreach (JToken item in addResults)
             {
