@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Text;
 using CommUtility.Utils.OfficeUtils;
+using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Xunit;
 
@@ -67,6 +68,24 @@ namespace Tests
             Assert.Null(excel.GetDataTable(0, true, "Titled"));
             Assert.False(excel.FromStream(new MemoryStream(Encoding.UTF8.GetBytes("no workbook"))));
             Assert.Equal("apple", excel.ReadCell(0, 1, 0));
+            // Leading blank rows, a header from the third column with a gap and a number in it, and an empty sheet.
+            XSSFWorkbook book = new XSSFWorkbook();
+            IRow head = book.CreateSheet("gaps").CreateRow(2);
+            head.CreateCell(2).SetCellValue("name");
+            head.CreateCell(4).SetCellValue(2024);
+            IRow data = book.GetSheet("gaps").CreateRow(3);
+            data.CreateCell(2).SetCellValue("apple");
+            data.CreateCell(3).SetCellValue("x");
+            data.CreateCell(4).SetCellValue(7);
+            book.CreateSheet("empty");
+            MemoryStream file = new MemoryStream();
+            book.Write(file);
+            Assert.True(excel.FromStream(new MemoryStream(file.ToArray())));
+            ds = excel.GetDataSet(0, true);
+            Assert.Equal(new[] { "name", "2024" }, new[] { ds.Tables[0].Columns[0].ColumnName, ds.Tables[0].Columns[1].ColumnName });
+            Assert.Equal(new object[] { "apple", "7" }, ds.Tables[0].Rows[0].ItemArray);
+            Assert.Empty(ds.Tables[1].Columns);
+            Assert.Equal("7", excel.GetDataTable(0, false, 0).Rows[1]["2"]);
         }
 
         [Fact]
@@ -77,18 +96,18 @@ namespace Tests
             excel.WriteCell(0, 1, 0, "plum");
             excel.AddRow(0, 3, new List<string> { "fig", "7" });
             excel.AddCell(0, 4, 1, "9");
+            excel.AddCell(0, 4, 0, "8");
             ExcelUtil07 reread = new ExcelUtil07();
             Assert.True(reread.FromStream(new MemoryStream(excel.WriteToStream().ToArray())));
             Assert.Equal("plum", reread.ReadCell(0, 1, 0));
             Assert.Equal("7", reread.ReadCell(0, 3, 1));
             Assert.Equal("9", reread.ReadCell(0, 4, 1));
+            Assert.Equal("8", reread.ReadCell(0, 4, 0));
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
             Assert.True(excel.Save(path));
             excel.Close();
             Assert.True(reread.FromStream(File.OpenRead(path)));
             Assert.Equal("fig", reread.ReadCell(0, 3, 0));
-            // Writing to a cell that does not exist throws; nothing is created.
-            Assert.Throws<NullReferenceException>(() => reread.WriteCell(0, 9, 0, "x"));
         }
     }
 }

@@ -113,33 +113,34 @@ namespace CommUtility.Utils.OfficeUtils
             XSSFSheet sheet = xssfworkbook.GetSheetAt(sheetIdx) as XSSFSheet;
             DataTable dt = new DataTable();
             //创建数据表
-            XSSFRow headRow = sheet.GetRow(0 + firstRowIdx) as XSSFRow;
-            // LastCellNum is one past the last cell index, so the inclusive loops below reach one
-            // index beyond the row's cells.
+            // The head row is counted from the sheet's first row, as the data rows below are.
+            XSSFRow headRow = sheet.GetRow(sheet.FirstRowNum + firstRowIdx) as XSSFRow;
+            if (headRow == null)
+            {
+                return dt;
+            }
+            // LastCellNum is one past the last cell index.
             int cellCount = headRow.LastCellNum;
 
             if (needHead)//设置数据表列名
             {
-                for (int j = headRow.FirstCellNum; j <= cellCount; j++)
+                for (int j = headRow.FirstCellNum; j < cellCount; j++)
                 {
                     if (headRow.GetCell(j) == null)
                     {
-                        // A missing header cell adds no column and lowers the bound by one. With a
-                        // gap, the data indexes below no longer line up with the column positions.
-                        cellCount--;
+                        // A missing header cell adds no column, and the data under it is not read.
                         continue;
                     }
-                    DataColumn column = new DataColumn(headRow.GetCell(j).StringCellValue);
+                    DataColumn column = new DataColumn(headRow.GetCell(j).ToString());
                     dt.Columns.Add(column);
                 }
             }
             else
             {
-                for (int j = headRow.FirstCellNum; j <= cellCount; j++)
+                for (int j = headRow.FirstCellNum; j < cellCount; j++)
                 {
                     if (headRow.GetCell(j) == null)
                     {
-                        cellCount--;
                         continue;
                     }
                     // Columns are named by their offset from the first cell. For example, a row
@@ -163,14 +164,20 @@ namespace CommUtility.Utils.OfficeUtils
 
                 if (row != null)
                 {
-                    for (int j = row.FirstCellNum; j <= cellCount; j++)
+                    int columnIdx = 0;
+                    for (int j = headRow.FirstCellNum; j < cellCount; j++)
                     {
+                        if (headRow.GetCell(j) == null)
+                        {
+                            continue;
+                        }
                         if (row.GetCell(j) != null)
                         {
-                            // Values go in by sheet cell index, not by column offset, and every
-                            // value is stored as its display string.
-                            dataRow[j] = row.GetCell(j).ToString();
+                            // Each value goes into the column of the header cell above it, stored
+                            // as its display string.
+                            dataRow[columnIdx] = row.GetCell(j).ToString();
                         }
+                        columnIdx++;
                     }
 
                     dt.Rows.Add(dataRow);
@@ -205,7 +212,8 @@ namespace CommUtility.Utils.OfficeUtils
         public void WriteCell(int sheetIdx, int rowNum, int columnNum, string value)
         {
             XSSFSheet sheet = xssfworkbook.GetSheetAt(sheetIdx) as XSSFSheet;
-            (sheet.GetRow(rowNum) as XSSFRow).GetCell(columnNum).SetCellValue(value);
+            IRow row = sheet.GetRow(rowNum) ?? sheet.CreateRow(rowNum);
+            (row.GetCell(columnNum) ?? row.CreateCell(columnNum)).SetCellValue(value);
         }
 
         /// <summary>
@@ -237,8 +245,7 @@ namespace CommUtility.Utils.OfficeUtils
         public void AddCell(int sheetIdx, int rowNum, int columnNum, string value)
         {
             XSSFSheet sheet = xssfworkbook.GetSheetAt(sheetIdx) as XSSFSheet;
-            // This also creates a new row, so each call wipes the other cells already in that row.
-            sheet.CreateRow(rowNum).CreateCell(columnNum).SetCellValue(value);
+            (sheet.GetRow(rowNum) ?? sheet.CreateRow(rowNum)).CreateCell(columnNum).SetCellValue(value);
         }
 
         #endregion
@@ -299,9 +306,11 @@ namespace CommUtility.Utils.OfficeUtils
                 cell.CellStyle = cbt;
 
                 int cs = dt.Columns.Count - 1;
-                // The title is merged across all table columns; a table with no columns would give
-                // a last column of -1.
-                sheet.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(0, 0, 0, cs));
+                // The title is merged across all table columns, where there are two or more.
+                if (cs > 0)
+                {
+                    sheet.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(0, 0, 0, cs));
+                }
             }
             //设置时间格式
             DateTime dTime = DateTime.MinValue;
@@ -360,6 +369,10 @@ namespace CommUtility.Utils.OfficeUtils
             }
             catch
             {
+                if (file != null)
+                {
+                    file.Close();
+                }
                 return false;
             }
             return true;
