@@ -13,7 +13,7 @@ namespace CommUtility.Utils.AppUtils
 
         public delegate void ButtonEnableDelegate(Form sender, Button button, bool enable);
 
-        public delegate void GroupBoxEnableDelegate(Form sender, GroupBox button, bool enable);
+        public delegate void GroupBoxEnableDelegate(Form sender, GroupBox group, bool enable);
 
         public delegate void LabelDelegate(Form sender, Label label, string value);
 
@@ -21,11 +21,11 @@ namespace CommUtility.Utils.AppUtils
 
         public delegate void ProgressDelegate(Form sender, ProgressBar progress, int count, int allCount);
 
-        public delegate void TextBoxEnableDelegate(Form sender, TextBox button, bool enable);
+        public delegate void TextBoxEnableDelegate(Form sender, TextBox textBox, bool enable);
 
-        public delegate void TextBoxValueAppendDelegate(Form sender, TextBox button, string value, int maxLines);
+        public delegate void TextBoxValueAppendDelegate(Form sender, TextBox textBox, string value, int maxLines);
 
-        public delegate void TextBoxValueDelegate(Form sender, TextBox button, string value);
+        public delegate void TextBoxValueDelegate(Form sender, TextBox textBox, string value);
 
         //设置进度
         public void SetProgress(Form sender, ProgressBar progress, int count, int allCount)
