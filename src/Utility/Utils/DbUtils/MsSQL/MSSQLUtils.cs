@@ -296,7 +296,6 @@ namespace Utility.Utils.DbUtils.MsSQL
         {
             SqlCommand cmd = null;
             SqlParameter sp = null;
-            string[] cmds = command.Split(";".ToCharArray());
             // The whole text runs as one command, so every parameter is visible to every statement
             // in it.
             cmd = new SqlCommand(command, conn);
