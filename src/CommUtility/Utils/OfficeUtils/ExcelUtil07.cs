@@ -110,11 +110,11 @@ namespace CommUtility.Utils.OfficeUtils
         /// <returns>DataTable</returns>
         public System.Data.DataTable GetDataTable(int firstRowIdx, bool needHead, int sheetIdx)
         {
-            XSSFSheet sheet = xssfworkbook.GetSheetAt(sheetIdx) as XSSFSheet;
+            ISheet sheet = xssfworkbook.GetSheetAt(sheetIdx);
             DataTable dt = new DataTable();
             //创建数据表
             // The head row is counted from the sheet's first row, as the data rows below are.
-            XSSFRow headRow = sheet.GetRow(sheet.FirstRowNum + firstRowIdx) as XSSFRow;
+            IRow headRow = sheet.GetRow(sheet.FirstRowNum + firstRowIdx);
             if (headRow == null)
             {
                 return dt;
@@ -154,7 +154,7 @@ namespace CommUtility.Utils.OfficeUtils
             //设置数据表行
             for (int i = sheet.FirstRowNum + firstRowIdx + (needHead ? 1 : 0); i <= sheet.LastRowNum; i++)
             {
-                XSSFRow row = sheet.GetRow(i) as XSSFRow;
+                IRow row = sheet.GetRow(i);
 
                 // Empty rows are skipped entirely, so table row positions do not match sheet row
                 // numbers.
@@ -196,10 +196,9 @@ namespace CommUtility.Utils.OfficeUtils
         /// <returns></returns>
         public string ReadCell(int sheetIdx, int rowNum, int columnNum)
         {
-            XSSFSheet sheet = xssfworkbook.GetSheetAt(sheetIdx) as XSSFSheet;
-            DataTable dt = new DataTable();
+            ISheet sheet = xssfworkbook.GetSheetAt(sheetIdx);
             // Throws if the row or the cell does not exist; nothing is created here.
-            return (sheet.GetRow(rowNum) as XSSFRow).GetCell(columnNum).ToString();
+            return sheet.GetRow(rowNum).GetCell(columnNum).ToString();
         }
 
         /// <summary>
@@ -211,7 +210,7 @@ namespace CommUtility.Utils.OfficeUtils
         /// <param name="value">值</param>
         public void WriteCell(int sheetIdx, int rowNum, int columnNum, string value)
         {
-            XSSFSheet sheet = xssfworkbook.GetSheetAt(sheetIdx) as XSSFSheet;
+            ISheet sheet = xssfworkbook.GetSheetAt(sheetIdx);
             IRow row = sheet.GetRow(rowNum) ?? sheet.CreateRow(rowNum);
             (row.GetCell(columnNum) ?? row.CreateCell(columnNum)).SetCellValue(value);
         }
@@ -225,7 +224,7 @@ namespace CommUtility.Utils.OfficeUtils
         public void AddRow(int sheetIdx, int rowNum, List<string> values)
         {
             IRow row = null;
-            XSSFSheet sheet = xssfworkbook.GetSheetAt(sheetIdx) as XSSFSheet;
+            ISheet sheet = xssfworkbook.GetSheetAt(sheetIdx);
             // CreateRow replaces any existing row at this index, dropping its other cells.
             row = sheet.CreateRow(rowNum);
 
@@ -244,7 +243,7 @@ namespace CommUtility.Utils.OfficeUtils
         /// <param name="value">值</param>
         public void AddCell(int sheetIdx, int rowNum, int columnNum, string value)
         {
-            XSSFSheet sheet = xssfworkbook.GetSheetAt(sheetIdx) as XSSFSheet;
+            ISheet sheet = xssfworkbook.GetSheetAt(sheetIdx);
             (sheet.GetRow(rowNum) ?? sheet.CreateRow(rowNum)).CreateCell(columnNum).SetCellValue(value);
         }
 
@@ -313,11 +312,10 @@ namespace CommUtility.Utils.OfficeUtils
                 }
             }
             //设置时间格式
-            DateTime dTime = DateTime.MinValue;
             // This date style is built but never applied, because every value below is written as
             // text.
-            XSSFCellStyle cellStyle = (XSSFCellStyle)xssfworkbook.CreateCellStyle();
-            XSSFDataFormat format = (XSSFDataFormat)xssfworkbook.CreateDataFormat();
+            ICellStyle cellStyle = xssfworkbook.CreateCellStyle();
+            IDataFormat format = xssfworkbook.CreateDataFormat();
             cellStyle.DataFormat = format.GetFormat("yyyy-mm-dd");
 
             //设置表头格式
@@ -335,7 +333,7 @@ namespace CommUtility.Utils.OfficeUtils
             {
                 ICell cell = row.CreateCell(j);
                 cell.CellStyle = headerStyle;
-                cell.SetCellValue(dt.Columns[j].ColumnName.ToString());
+                cell.SetCellValue(dt.Columns[j].ColumnName);
             }
 
             for (int i = 0; i < dt.Rows.Count; i++)
