@@ -28,9 +28,9 @@ namespace CommUtility.Utils.GISUtils
         }
 
         /// <summary>
-        /// 保存FeatureVersion服务上某一图层的FeatureVersion
+        /// 保存FeatureServer服务上某一图层的Feature
         /// </summary>
-        /// <param name="featureServer">FeatureVersion服务地址</param>
+        /// <param name="featureServer">FeatureServer服务地址</param>
         /// <param name="layerId">图层ID</param>
         /// <param name="fs">Feature对象数组</param>
         /// <returns>保存成功的对象数量</returns>
