@@ -10,7 +10,7 @@ namespace System
     {
         public static int ToInt32(this string str)
         {
-            // Uses the current culture and throws on null-free text that is not a number; a null
+            // Uses the current culture and throws on text that is not a number; a null
             // string gives 0.
             return  Convert.ToInt32(str);
         }

@@ -18,7 +18,7 @@ namespace Utility.Utils.ConvertUtils
         {
             XmlDocument doc = new XmlDocument();
             StringBuilder strb = new StringBuilder("<data>");
-            string colums = "";
+            string columnName = "";
             for(int row=0;row<dt.Rows.Count;row++)
             {
                 strb.Append("<item>");
@@ -26,14 +26,14 @@ namespace Utility.Utils.ConvertUtils
                 {
                     // Column names become element names without escaping, so they must be valid
                     // XML names or LoadXml throws.
-                    colums = dt.Columns[col].ColumnName;
+                    columnName = dt.Columns[col].ColumnName;
                     strb.Append("<");
-                    strb.Append(colums);
+                    strb.Append(columnName);
                     strb.Append(">");
                     // Cell text is escaped so that &, <, > and quotes cannot break the markup.
                     strb.Append(System.Security.SecurityElement.Escape(dt.Rows[row][col].ToString()));
                     strb.Append("</");
-                    strb.Append(colums);
+                    strb.Append(columnName);
                     strb.Append(">");
                 }
                 strb.Append("</item>");
@@ -75,8 +75,7 @@ namespace Utility.Utils.ConvertUtils
         /// </summary>
         public JObject DataRow2JSON(DataRow dr)
         {
-            JObject dataObj = null;
-            dataObj =  new JObject();
+            JObject dataObj = new JObject();
             for (int col = 0; col < dr.Table.Columns.Count; col++)
             {
                 dataObj.Add(new JProperty(dr.Table.Columns[col].ColumnName, dr[col].ToString()));
